@@ -23,6 +23,7 @@ namespace NetworkDeploy
     [Flags]
     public enum MspProduct
     {
+        None = 0,
         Backup = 0x1, 
         RMM =    0x2, 
         Connect= 0x4 
@@ -129,7 +130,7 @@ namespace NetworkDeploy
             Map(record => record.RMM).Index(4).Name("Install RMM").TypeConverter<BoolConverter>();
             Map(record => record.Connect).Index(5).Name("Install Connect").TypeConverter<BoolConverter>();
 
-            Map(record => record.Error).Index(6).Name("Error");
+            Map(record => record.Error).Index(6).Name("Error", "Error message");
         }
     }
 

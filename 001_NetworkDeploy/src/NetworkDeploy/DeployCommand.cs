@@ -92,7 +92,7 @@ namespace NetworkDeploy
                 var client = new HttpClient();
                 using (StringContent content = new StringContent(JsonConvert.SerializeObject(new { Login = opt.PortalLogin, Password = password }), Encoding.UTF8, "application/json"))
                 {
-                    var _response = client.PostAsync("https://portal.example/EndUserAPI/api/GetBuildsUrls", content).Result;
+                    var _response = client.PostAsync((Environment.GetEnvironmentVariable("NETWORKDEPLOY_PORTAL") ?? "https://portal.example") + "/EndUserAPI/api/GetBuildsUrls", content).Result;
                     var _content = _response.Content.ReadAsStringAsync().Result;
                     if (_response.StatusCode == HttpStatusCode.OK)
                     {

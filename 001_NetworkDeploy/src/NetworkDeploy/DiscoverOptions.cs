@@ -1,7 +1,11 @@
 using CommandLine;
 using CommandLine.Text;
+using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace NetworkDeploy
 {
@@ -36,6 +40,36 @@ namespace NetworkDeploy
             {
                 yield return new Example("Discover computers under user account", new DiscoverOptions() { UserName = "operator@corp.example" });
             }
+        }
+    }
+
+    public class DiscoverHelper
+    {
+        public static async Task<int> DiscoverAsync(DiscoverOptions opt, CancellationToken cancellationToken)
+        {
+            bool overwrite = bool.Parse(opt.Overwrite);
+            bool checkExists = bool.Parse(opt.CheckExists);
+            return await SharedHelper.RunImpersonatedIfCredentialEntered(opt, async () =>
+            {
+                var computers = string.IsNullOrEmpty(opt.NetworkScan)
+                    ? NetworkProbe.FindDomainComputers()
+                    : await NetworkProbe.ScanNetBiosAsync(opt.NetworkScan, cancellationToken);
+
+                foreach (var computer in computers)
+                {
+                    // Without the check every agent counts as missing.
+                    var result = checkExists ? NetworkProbe.CheckServices(computer.FQDN) : new NetworkServiceResult();
+                    computer.Backup = !result.existsBackupRM;
+                    computer.RMM = !result.existsRMM;
+                    computer.Connect = !result.existsConnect;
+                    computer.Error = result.offline ? "offline" : result.accessError;
+                    Console.WriteLine($"{computer.FQDN}: install Backup {computer.Backup}, RMM {computer.RMM}, Connect {computer.Connect} {computer.Error}");
+                }
+
+                await SharedHelper.SaveComputerListAsync<ComputerInstallationRequiredMap>(computers, Path.Combine(opt.WorkingDirectory, opt.ComputersFile), overwrite, cancellationToken);
+                Console.WriteLine($"{computers.Count} computers found");
+                return 0;
+            });
         }
     }
 }

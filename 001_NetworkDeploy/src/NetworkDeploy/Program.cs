@@ -1,3 +1,4 @@
+using CommandLine;
 using System;
 using System.Security;
 using System.Security.Principal;
