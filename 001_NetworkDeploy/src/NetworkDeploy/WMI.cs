@@ -107,6 +107,7 @@ namespace NetworkDeploy
         public bool existsConnect;
         public bool existsBackupRM;
     }
+
     /// <summary>
     /// Finds the computers of a network and the agents that each one runs.
     /// </summary>
