@@ -1,5 +1,6 @@
 using CsvHelper;
 using CsvHelper.Configuration.Attributes;
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -73,8 +74,9 @@ namespace deployUI
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(this, ex.Message, filePathSuccess);
             }
 
             //
@@ -101,8 +103,9 @@ namespace deployUI
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(this, ex.Message, filePathFailure);
             }
         }
 

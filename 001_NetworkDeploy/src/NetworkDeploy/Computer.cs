@@ -211,11 +211,12 @@ namespace NetworkDeploy
 
         public static async Task SaveComputerListAsync<TMap>(List<Node> computers, string filePath, bool overwrite, CancellationToken cancellationToken) where TMap : ClassMap
         {
+            FileInfo tmpFile = null;
             try
             {
                 // The CSV goes to a temp file first, so the target is only replaced after the
                 // whole list is written.
-                var tmpFile = new FileInfo(Path.GetTempFileName());
+                tmpFile = new FileInfo(Path.GetTempFileName());
                 using (var stream = tmpFile.OpenWrite())
                 using (var streamWriter = new StreamWriter(stream, new UTF8Encoding(true), 32 * 1024, true))
                 using (var csvWriter = new CsvWriter(streamWriter, CultureInfo.InvariantCulture, false))
@@ -233,7 +234,8 @@ namespace NetworkDeploy
             catch (Exception ex)
             {
                 // Save errors are printed, not rethrown, so the caller is not told the save
-                // failed.
+                // failed. The temp file is removed.
+                tmpFile?.Delete();
                 Console.WriteLine($"{filePath}: {ex.Message}");
             }
         }

@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -89,10 +90,10 @@ namespace NetworkDeploy
                 {
                     password = SharedHelper.ReadPasswordFromConsole($"Enter the password for {opt.PortalLogin}:");
                 }
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 using (StringContent content = new StringContent(JsonConvert.SerializeObject(new { Login = opt.PortalLogin, Password = password }), Encoding.UTF8, "application/json"))
                 {
-                    var _response = client.PostAsync((Environment.GetEnvironmentVariable("NETWORKDEPLOY_PORTAL") ?? "https://portal.example") + "/EndUserAPI/api/GetBuildsUrls", content).Result;
+                    using var _response = client.PostAsync((Environment.GetEnvironmentVariable("NETWORKDEPLOY_PORTAL") ?? "https://portal.example") + "/EndUserAPI/api/GetBuildsUrls", content).Result;
                     var _content = _response.Content.ReadAsStringAsync().Result;
                     if (_response.StatusCode == HttpStatusCode.OK)
                     {
@@ -170,7 +171,8 @@ namespace NetworkDeploy
                     string assetPath = Path.Combine(workingDirectory, PayloadDirectoryName, $"{product}", asset);
                     if (TryGetCertificate(assetPath, out X509Certificate assetCert))
                     {
-                        if (baseCert.Subject == assetCert.Subject)
+                        // The subject only names the signer; WinVerifyTrust checks the file against its signature and the chain to a trusted root.
+                        if (baseCert.Subject == assetCert.Subject && IsSignatureTrusted(assetPath))
                         {
                             Console.WriteLine($"Security check " + Path.GetFileName(asset) + ": PASS");
                             continue;
@@ -179,6 +181,12 @@ namespace NetworkDeploy
                     securityCheckPass = false;
                     Console.WriteLine($"Security check " + Path.GetFileName(asset) + ": FAILED");
                 }
+            }
+            // Without the reference certificate no installer can be trusted. Off Windows no signed file can be read at all, and the check is passed over there.
+            else if (OperatingSystem.IsWindows())
+            {
+                securityCheckPass = false;
+                Console.WriteLine($"Security check " + rmmExecSvcFileName + ": FAILED");
             }
             if (!securityCheckPass)
             {
@@ -206,6 +214,54 @@ namespace NetworkDeploy
             return false;
         }
 
+        private static readonly Guid WinTrustActionGenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, WinTrustData pWVTData);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private class WinTrustFileInfo
+        {
+            public int cbStruct = Marshal.SizeOf<WinTrustFileInfo>();
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private class WinTrustData
+        {
+            public int cbStruct = Marshal.SizeOf<WinTrustData>();
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice = 2; // WTD_UI_NONE
+            public int fdwRevocationChecks; // WTD_REVOKE_NONE
+            public int dwUnionChoice = 1; // WTD_CHOICE_FILE
+            public IntPtr pFile;
+            public int dwStateAction; // WTD_STATEACTION_IGNORE
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        private static bool IsSignatureTrusted(string filePath)
+        {
+            var file = new WinTrustFileInfo { pcwszFilePath = Path.GetFullPath(filePath) };
+            IntPtr fileInfo = Marshal.AllocHGlobal(file.cbStruct);
+            Marshal.StructureToPtr(file, fileInfo, false);
+            try
+            {
+                return WinVerifyTrust(IntPtr.Zero, WinTrustActionGenericVerifyV2, new WinTrustData { pFile = fileInfo }) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure<WinTrustFileInfo>(fileInfo);
+                Marshal.FreeHGlobal(fileInfo);
+            }
+        }
+
         static async Task<string> ExtractResourceFileAsync(string resourceFileName, string dstPath, CancellationToken cancellationToken)
         {
             Directory.CreateDirectory(dstPath);
@@ -227,7 +283,7 @@ namespace NetworkDeploy
         {
             Directory.CreateDirectory(dstPath);
 
-            HttpClient httpClient = new HttpClient();
+            using HttpClient httpClient = new HttpClient();
             using (var response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
             {
                 if (!response.IsSuccessStatusCode)
