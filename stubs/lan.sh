@@ -51,7 +51,7 @@ EOF
 done
 
 port=8080
-python3 "$here/portal.py" "$port" "$here/../001_NetworkDeploy/tests/installers" operator@corp.example portal-password &
+python3 "$here/portal.py" "$port" "$here/../tests/installers" operator@corp.example portal-password &
 pids+=($!)
 export NETWORKDEPLOY_PORTAL=http://127.0.0.1:$port
 
