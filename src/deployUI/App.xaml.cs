@@ -21,7 +21,6 @@ namespace deployUI
             {
                 // User is running as a normal user. Restart as admin.
                 ProcessStartInfo startInfo = new ProcessStartInfo();
-                 startInfo.UseShellExecute = true;
 
                 // The assembly is a .dll run by a same-named .exe host; elevation must launch the
                 // .exe.

@@ -55,18 +55,18 @@ namespace deployUI
                 {
                     List<SuccessInfo> recordsSuccess = csv.GetRecords<SuccessInfo>().ToList();
 
-                    List<SuccessInfo> recordsSuccess1 = new List<SuccessInfo>();
+                    List<SuccessInfo> recordsInstalled = new List<SuccessInfo>();
                     foreach (var s in recordsSuccess)
                     {
                         // Only rows where at least one agent was installed are shown. A row with
                         // all three flags false is dropped.
                         if (s.InstalledBackup || s.InstalledRMM || s.InstalledConnect)
                         {
-                            recordsSuccess1.Add(s);
+                            recordsInstalled.Add(s);
                         }
                     }
 
-                    DataSuccess.ItemsSource = recordsSuccess1;
+                    DataSuccess.ItemsSource = recordsInstalled;
 
                     if (DataSuccess.Columns.Count >= 6)
                     {
@@ -87,9 +87,7 @@ namespace deployUI
                 using (var reader = new StreamReader(filePathFailure))
                 using (var csv = new CsvReader(reader, System.Globalization.CultureInfo.InvariantCulture, false))
                 {
-                    List<FailedInfo> recordsSuccess = csv.GetRecords<FailedInfo>().ToList();
-
-                    DataFailure.ItemsSource = recordsSuccess;
+                    DataFailure.ItemsSource = csv.GetRecords<FailedInfo>().ToList();
 
                     // FailedInfo has nine properties, so the columns follow their declaration
                     // order. Indices 3 to 5 are the three "Install ..." columns, which are hidden
