@@ -262,11 +262,9 @@ namespace NetworkDeploy
             if (string.IsNullOrEmpty(credential.UserName)) return;
 
             //make some consistency checks
-            var userString = credential.UserName;
-            if (userString.Contains('\\'))
+            if (credential.UserName.Contains('\\'))
             {
-                var tmpString = userString.Split('\\');
-                if (tmpString.Length != 2) throw new Exception("Invalid user name: " + credential.UserName + ". Should be in form USER@DOMAIN or DOMAIN\\USER");
+                if (credential.UserName.Split('\\').Length != 2) throw new Exception("Invalid user name: " + credential.UserName + ". Should be in form USER@DOMAIN or DOMAIN\\USER");
             }
 
             if (string.IsNullOrEmpty(credential.Password))
@@ -286,32 +284,30 @@ namespace NetworkDeploy
             // "DOM\admin" gives user "admin" and domain "DOM". "admin@DOM" gives the same split.
             if (user.Contains('\\'))
             {
-                var tmpString = user.Split('\\');
-                if (tmpString.Length == 2)
+                var parts = user.Split('\\');
+                if (parts.Length == 2)
                 {
-                    user = tmpString[1];
-                    domain = tmpString[0];
+                    user = parts[1];
+                    domain = parts[0];
                 }
             }
             else
             {
-                var tmpString = user.Split('@');
+                var parts = user.Split('@');
                 // A name with no '@', or with more than one, is kept whole as the user, with no
                 // domain.
-                if (tmpString.Length == 2)
+                if (parts.Length == 2)
                 {
-                    user = tmpString[0];
-                    domain = tmpString[1];
+                    user = parts[0];
+                    domain = parts[1];
                 }
             }
             // "." stands for the local machine account database.
             if (string.IsNullOrEmpty(domain)) domain = ".";
 
-            var password = credential.Password;
-
             // With the NewCredentials logon type, Windows uses the given credentials for outbound
             // network access while the local identity stays the same.
-            return await RMM.Plugins.Shared.Deploy.WindowsIdentityHelper.RunAsLoggedonUserAsync<T>(user, password, domain, func, WindowsLogonHelper.LogonType.NewCredentials);
+            return await RMM.Plugins.Shared.Deploy.WindowsIdentityHelper.RunAsLoggedonUserAsync<T>(user, credential.Password, domain, func, WindowsLogonHelper.LogonType.NewCredentials);
         }
     }
 }
