@@ -93,11 +93,11 @@ namespace NetworkDeploy
                 using var client = new HttpClient();
                 using (StringContent content = new StringContent(JsonConvert.SerializeObject(new { Login = opt.PortalLogin, Password = password }), Encoding.UTF8, "application/json"))
                 {
-                    using var _response = client.PostAsync((Environment.GetEnvironmentVariable("NETWORKDEPLOY_PORTAL") ?? "https://portal.example") + "/EndUserAPI/api/GetBuildsUrls", content).Result;
-                    var _content = _response.Content.ReadAsStringAsync().Result;
-                    if (_response.StatusCode == HttpStatusCode.OK)
+                    using var response = client.PostAsync((Environment.GetEnvironmentVariable("NETWORKDEPLOY_PORTAL") ?? "https://portal.example") + "/EndUserAPI/api/GetBuildsUrls", content).Result;
+                    var responseText = response.Content.ReadAsStringAsync().Result;
+                    if (response.StatusCode == HttpStatusCode.OK)
                     {
-                        var buildsInfo = JsonConvert.DeserializeObject<List<BuildInfo>>(_content);
+                        var buildsInfo = JsonConvert.DeserializeObject<List<BuildInfo>>(responseText);
                         foreach(var build in buildsInfo)
                         {
                             if(build.ApplicationId == "rmm" && build.DownloadLink.EndsWith(".exe"))
@@ -119,7 +119,7 @@ namespace NetworkDeploy
                         Console.WriteLine();
                     }
                     else
-                        Console.WriteLine($"Failed to get build URLS: {_response.StatusCode}");
+                        Console.WriteLine($"Failed to get build URLS: {response.StatusCode}");
                 }
             }
 
@@ -147,8 +147,7 @@ namespace NetworkDeploy
             RMM.Plugins.Shared.Deploy.Payload payload;
             if (File.Exists(payloadPath))
             {
-                var payloadString = File.ReadAllText(payloadPath);
-                payload = JsonConvert.DeserializeObject<RMM.Plugins.Shared.Deploy.Payload>(payloadString);
+                payload = JsonConvert.DeserializeObject<RMM.Plugins.Shared.Deploy.Payload>(File.ReadAllText(payloadPath));
             }
             else
             {
@@ -410,7 +409,7 @@ namespace NetworkDeploy
                 {
                     // SAVE RESULTS
                     // Success
-                    await SharedHelper.SaveComputerListAsync<ComputerInstalledMap>(resultComputers, Path.Combine(opt.WorkingDirectory, opt.ResultFileName), true, CancellationToken.None); ;
+                    await SharedHelper.SaveComputerListAsync<ComputerInstalledMap>(resultComputers, Path.Combine(opt.WorkingDirectory, opt.ResultFileName), true, CancellationToken.None);
                     // Failure
                     await SharedHelper.SaveComputerListAsync<ComputerInstallationRequiredWithErrorMap>(failedComputers, Path.Combine(opt.WorkingDirectory, opt.ErrorFileName), true, CancellationToken.None);
                 }
